@@ -202,6 +202,22 @@ public partial class CamWatcher : MonoBehaviour
                          $"after {_frames} frames, view frozen");
     }
 
+    // Called from Harmony when a projectile hits something: it ends the followed flight when it
+    // comes from the weapon that fired the followed shot.
+    internal static void Hit(Vector3 point, RangedWeapon weapon)
+    {
+        var a = _instance;
+        if (a == null || a.Resting)
+            return;
+
+        try
+        {
+            if (a._phase == Phase.Riding && weapon != null && weapon.Pointer == a._shotWeapon)
+                a.OnHit(point);
+        }
+        catch (Exception e) { a.Fail(e); }
+    }
+
     // Called from Harmony after the game moved its bullets: the camera is placed
     // right after the projectile moved this frame.
     internal static void AfterBullets()
@@ -362,7 +378,7 @@ public partial class CamWatcher : MonoBehaviour
         // compare.
         Vector3? landing = p.HitsSomething && !p.HitsCreature && _impactKnown ? _impact : null;
 
-        if (view != View.Never)
+        if (view != View.None)
         {
             StartView(b, view, item, controller, weapon.GetHitMask().value, why);
             // Kept only when a view opened. OnHit compares it with the impact and then clears it.
@@ -418,7 +434,7 @@ public partial class CamWatcher : MonoBehaviour
                 var res = path ?? weapon.SimulateTrajectory(from, dir);
                 // A path that hits nothing counts as known, with no hit.
                 if (!res.surfaceImpactDetected)
-                    return new Prediction(known: true, hits: false, creature: false, distance: 0f);
+                    return new Prediction(known: true, hitsSomething: false, hitsCreature: false, impactDistance: 0f);
 
                 var pts = res.arcPoints;
                 int last = pts.Count;
@@ -435,7 +451,7 @@ public partial class CamWatcher : MonoBehaviour
             dir = spawn.forward;
             var data = weapon.SimulateTrajectory(from, dir);
             if (!data.surfaceImpactDetected)
-                return new Prediction(known: true, hits: false, creature: false, distance: 0f);
+                return new Prediction(known: true, hitsSomething: false, hitsCreature: false, impactDistance: 0f);
 
             var points = data.arcPoints;
             int n = points.Count;
@@ -458,7 +474,7 @@ public partial class CamWatcher : MonoBehaviour
         }
 
         // Neither ammo data nor a ray hit: the landing is unknown.
-        return new Prediction(known: false, hits: false, creature: false, distance: 0f);
+        return new Prediction(known: false, hitsSomething: false, hitsCreature: false, impactDistance: 0f);
     }
 
     // Where the aim preview's trajectory starts and in which direction: the game's own
@@ -537,7 +553,7 @@ public partial class CamWatcher : MonoBehaviour
         _impact = point;
         // A hit counts as a creature when the collider has a VailActor above it.
         bool creature = collider != null && collider.GetComponentInParent<VailActor>() != null;
-        return new Prediction(known: true, hits: true, creature, distance: Vector3.Distance(from, point));
+        return new Prediction(known: true, hitsSomething: true, creature, impactDistance: Vector3.Distance(from, point));
     }
 
     [HideFromIl2Cpp]
@@ -851,7 +867,7 @@ public partial class CamWatcher : MonoBehaviour
         var p = _heldGameLanding ? GameLanding(_heldWeapon, _wallMask) : Predict(_heldWeapon, true);
         if (!_impactKnown)
             return No("no landing predicted (no ammo, or the path hits nothing in range)");
-        // FullScreenWhen is passed as Never, so Choose can only answer Window or Never here.
+        // FullScreenWhen is passed as Never, so Choose can only answer Window or None here.
         return Decision.Choose(true, When.Never, Plugin.PreviewWhen.Value, p,
                    Plugin.SkipMisses.Value, Plugin.MinDistanceMetres.Value, Plugin.FollowEveryShot.Value) == View.Window
             || No(NoViewWhy(true, p));
@@ -1022,7 +1038,7 @@ public partial class CamWatcher : MonoBehaviour
     private void Place(float dt)
     {
         var framing = Plugin.CameraFraming.Value;
-        if (framing == Framing.Free)
+        if (framing == Framing.Ride)
         {
             // A fixed offset behind the flight, no smoothing.
             var look2 = Quaternion.LookRotation(_dir, Vector3.up);

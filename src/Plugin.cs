@@ -187,7 +187,7 @@ public class Plugin : BasePlugin
 
     // The file's own value of the line, if it has one: a probe bound with a marker default reads
     // it out of the file, and is removed again.
-    private static string? FileValue(ConfigFile config, string section, string key)
+    internal static string? FileValue(ConfigFile config, string section, string key)
     {
         // The odd default tells "no line in the file" apart from any real value. The probe is
         // removed at once so it does not stay as an entry of its own.
