@@ -75,6 +75,17 @@ internal static class Session
 
     public static Overlay? Screen => ScreenView.Current();
 
+    // The projectile camera, also while its view is closed.
+    public static Camera Camera => UnityEngine.Object.FindObjectsOfType<Camera>().Single(c => c.gameObject.tag != "MainCamera");
+
+    // The held weapon's last shot, some frames after it was fired.
+    public static Ballistics.Bullet Fire(int frames = 1)
+    {
+        TheGame.Fire();
+        TheGame.Run(frames);
+        return TheGame.Weapon!.LastFiredProjectile!;
+    }
+
     private static dynamic Static<T>(string name) => typeof(T).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
 
     private static void Static<T>(string name, object? value) => typeof(T).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, value);

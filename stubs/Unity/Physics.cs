@@ -14,8 +14,8 @@ public class Rigidbody : Component
 
 public struct RaycastHit
 {
-    public Vector3 point { get; internal set; }
-    public float distance { get; internal set; }
+    public Vector3 point { get; set; }
+    public float distance { get; set; }
     public Collider collider { get; internal set; }
 }
 
