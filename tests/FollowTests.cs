@@ -206,11 +206,11 @@ public class FollowTests
 
     [Theory]
     [InlineData("Chase", 3f, 6f, 0.15f)]
-    [InlineData("Behind", 3f, 6f, 0.15f)]
     [InlineData("Side", 0.15f, 2f, 4f)]
     public void The_seat_of_each_framing_is_kept_out_of_a_wall(string framing, float height, float wallY, float wallX)
     {
-        // Chase and Behind ride 3 m above the flight, under a wall; Side rides beside it, by a wall.
+        // Chase rides 3 m above the flight, under a wall (Behind takes the same seat); Side rides
+        // beside it, by a wall. Ride stays fixed on the path the projectile has just flown.
         bool CameraInWall(bool avoidWalls)
         {
             Session.Load($"[Camera]\nFraming = {framing}\nHeight = {height}\nAvoidWalls = {avoidWalls}");

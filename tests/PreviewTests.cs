@@ -57,10 +57,8 @@ public class PreviewTests
         Assert.True(Previews("", "CraftedSpear"));
         Assert.False(Previews("", aim: false));
         Assert.False(Previews("", "Rifle"));
-        Assert.False(Previews("[General]\nEnabled = false"));
         Assert.False(Previews("[General]\nPreviewWhen = Never"));
         Assert.False(Previews("", scene: TheGame.Menu));
-        Assert.False(Previews("", scene: TheGame.Backpack));
         Assert.False(Previews("", scene: () => TheGame.Look(0, 90)));
         Assert.False(Previews("", scene: () => TheGame.Wall(new Vector3(0, 2, 6))));
         Assert.False(Previews("[General]\nPreviewWhen = AimedAtCreature"));

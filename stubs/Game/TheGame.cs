@@ -30,7 +30,6 @@ public static class TheGame
     private static string _held = "";
 
     public static IEnumerable<string> ItemNames => Items.Keys;
-    public static Transform Eyes => _eyes;
     public static RangedWeapon? Weapon => _held == "" ? null : Items[_held].Item.GetComponent<RangedWeapon>();
 
     // Ground, the player with its main camera at eye height, the bullet handler and the item

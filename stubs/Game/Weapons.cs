@@ -145,7 +145,7 @@ namespace Ballistics
         }
 
         // One step a frame for each bullet, and for each step of a simulated flight.
-        public const float StepSeconds = 1f / 60f;
+        private const float StepSeconds = 1f / 60f;
         // A landed bullet stays where it is this long before it is hidden for reuse.
         private const float LandedSeconds = 3f;
         private static int _lastId;

@@ -7,7 +7,7 @@ using Il2CppInterop.Runtime.InteropTypes;
 namespace UnityEngine;
 
 [Flags]
-public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
+public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
 public class Object : Il2CppObjectBase
 {
@@ -29,8 +29,9 @@ public class Object : Il2CppObjectBase
         {
             foreach (var child in go.transform.Children.ToList())
                 Destroy(child.gameObject);
-            foreach (var c in go.Components)
+            foreach (var c in go.Components.Append<Component>(go.transform))
                 c.Destroyed = true;
+            go.transform.parent?.Children.Remove(go.transform);
             GameObject.All.Remove(go);
         }
         else if (obj is Component c)
@@ -187,7 +188,6 @@ public static class Time
     public static float deltaTime { get; private set; } = 1f / 60f;
     public static float unscaledDeltaTime { get; private set; } = 1f / 60f;
     public static float smoothDeltaTime { get; private set; } = 1f / 60f;
-    public static float time { get; private set; }
     public static float unscaledTime { get; private set; }
 
     internal static void Advance(float dt)
@@ -195,7 +195,6 @@ public static class Time
         frameCount++;
         deltaTime = unscaledDeltaTime = dt;
         smoothDeltaTime += (dt - smoothDeltaTime) * 0.2f;
-        time += dt;
         unscaledTime += dt;
     }
 
@@ -203,7 +202,7 @@ public static class Time
     {
         frameCount = 0;
         deltaTime = unscaledDeltaTime = smoothDeltaTime = 1f / 60f;
-        time = unscaledTime = 0f;
+        unscaledTime = 0f;
     }
 }
 
@@ -225,7 +224,7 @@ public static class Engine
         Time.Advance(deltaTime);
         foreach (var message in new[] { "Update", "LateUpdate" })
             foreach (var b in Object.FindObjectsOfType<MonoBehaviour>())
-                if (b.enabled && b.gameObject.activeInHierarchy && b != null)
+                if (b != null && b.enabled && b.gameObject.activeInHierarchy)
                     Call(b, message);
     }
 

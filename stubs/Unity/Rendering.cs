@@ -30,10 +30,9 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         public RenderTexture(int width, int height, int depth) => (this.width, this.height) = (width, height);
-        public bool IsCreated() => _created;
-        public bool Create() => _created = true;
-        public void Release() => _created = false;
-        private bool _created;
+        // Nothing is drawn, so there is no picture memory to make or free.
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
