@@ -15,7 +15,6 @@ public struct Vector2
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
     public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F0}, {1:F0})", x, y);
 }
 
 public struct Vector3
