@@ -1,5 +1,3 @@
-using UnityEngine.Rendering.HighDefinition;
-
 namespace ProjectileCam;
 
 public partial class CamWatcher

@@ -10,10 +10,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) => (this.GUID, this.Name, this.Version) = (GUID, Name, Version);
+        public BepInPlugin(string GUID, string Name, string Version) => (this.GUID, this.Name) = (GUID, Name);
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public static class Paths
@@ -44,7 +43,7 @@ namespace BepInEx.Unity.IL2CPP
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     public class ManualLogSource
     {
@@ -161,8 +160,6 @@ namespace BepInEx.Configuration
                         _orphans.Add((new ConfigDefinition(section, line[..eq].Trim()), line[(eq + 1)..].Trim()));
                 }
             }
-            if (saveOnInit)
-                Save();
         }
 
         public string ConfigFilePath { get; }

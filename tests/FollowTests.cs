@@ -1,4 +1,5 @@
 using Ballistics;
+using Sons.Gui;
 using Sons.Items.Core;
 using Sons.Weapon;
 using StandIns;
@@ -113,8 +114,13 @@ public class FollowTests
         Assert.False(Opens("[General]\nEnabled = false"));
         Assert.False(Opens("", "Rifle"));
         Assert.False(Opens("", scene: () => TheGame.Weapon!._controlledByAI = true));
-        Assert.False(Opens("", fire: () => TheGame.MakeItem(new ItemData { _name = "CraftedBow" }, Kind.Bow, null)
-            .GetComponent<RangedWeapon>()!.Shoot(Vector3.forward, 1f, 0)));
+        // Another's bow at eye height, aimed as the player's: only its owner refuses it.
+        Assert.False(Opens("", fire: () =>
+        {
+            var stranger = TheGame.MakeItem(new ItemData { _name = "CraftedBow" }, Kind.Bow, null);
+            stranger.transform.SetPositionAndRotation(new Vector3(3, 1.7f, 0), Quaternion.Euler(-5, 0, 0));
+            stranger.GetComponent<RangedWeapon>()!.Shoot(stranger.transform.forward, 1f, 0);
+        }));
         Assert.False(Opens("", scene: () => TheGame.Look(0, 90)));
         Assert.False(Opens("", scene: Wall));
         Assert.False(Opens("[General]\nWindowWhen = Never"));
@@ -160,6 +166,28 @@ public class FollowTests
     }
 
     [Fact]
+    public void Without_the_games_bullet_pass_LateUpdate_places_the_camera_and_the_closing_line_counts_those_frames()
+    {
+        Session.Load(FullLogging);
+        TheGame.Hold("CraftedBow");
+        // The game runs no bullet pass: the projectile is moved by hand, 1 m a frame.
+        BulletHandler.Instance!.enabled = false;
+        TheGame.Run(1);
+        TheGame.Fire();
+        var bullet = TheGame.Weapon!.LastFiredProjectile!;
+        for (var frame = 0; frame < 20; frame++)
+        {
+            bullet.transform.position += Vector3.forward;
+            TheGame.Run(1);
+            Assert.Equal(bullet.transform.position + new Vector3(0, 0.15f, -0.8f), Session.Camera.transform.position);
+        }
+        bullet.gameObject.SetActive(false);
+
+        Assert.True(Session.RunUntil(() => Session.Screen == null));
+        Assert.Contains("camera placed right after the game moved the projectile on 0 flight frames, by our LateUpdate fallback on 21", Session.Log);
+    }
+
+    [Fact]
     public void A_full_screen_view_ends_at_once_when_hurt_dead_aiming_again_or_in_a_menu_and_a_window_at_death()
     {
         foreach (var leave in new Action[] { () => TheGame.Hurt(5), TheGame.Aim, TheGame.Menu, () => TheGame.Hurt(100) })
@@ -171,7 +199,26 @@ public class FollowTests
             leave();
             TheGame.Run(1);
             Assert.Null(Session.Screen);
+            if (!PauseMenu.IsActive)
+                continue;
+            // A window comes back when the menu closes; a full-screen view does not.
+            TheGame.Menu();
+            TheGame.Run(1);
+            Assert.Null(Session.Screen);
         }
+
+        // A crossbow still aimed as its bolt leaves keeps the full-screen view; aiming again ends it.
+        Session.Load("[General]\nFullScreenWhen = AllShots");
+        TheGame.Hold("Crossbow");
+        TheGame.Aim();
+        TheGame.Run(1);
+        Session.Fire(20);
+        Assert.True(Session.Screen!.FullScreen);
+        TheGame.Release();
+        TheGame.Run(1);
+        TheGame.Aim();
+        TheGame.Run(1);
+        Assert.Null(Session.Screen);
 
         Session.Load();
         TheGame.Hold("CraftedBow");

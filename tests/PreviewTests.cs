@@ -65,6 +65,38 @@ public class PreviewTests
         Assert.True(Previews("[General]\nPreviewWhen = AimedAtCreature", scene: () => TheGame.Creature(new Vector3(0, 1, 20))));
     }
 
+    [Theory]
+    [InlineData(true, true, true, "ProjectilePose")]
+    [InlineData(false, true, false, "GameScreenAim")]
+    [InlineData(false, true, true, "AimTransform")]
+    public void The_preview_starts_where_the_weapon_launches_from(bool laserSight, bool modifiedScreen, bool weaponAiming, string start)
+    {
+        // Each start points another way, so each lands elsewhere: the spawn point 10° down, the
+        // projectile's pose 6° down, the aim transform 3° down, the player's eyes straight ahead.
+        Session.Load("[Debug]\nFullLogging = true");
+        TheGame.Hold("CraftedBow");
+        TheGame.Look(0, 0);
+        TheGame.Aim();
+        var w = TheGame.Weapon!;
+        Transform Turned(float down)
+        {
+            var t = new GameObject("Start").transform;
+            t.SetParent(w.transform, false);
+            t.localPosition = w.physicalSpawnPoint!.localPosition;
+            t.localRotation = Quaternion.Euler(down, 0, 0);
+            return t;
+        }
+        w.physicalSpawnPoint!.localRotation = Quaternion.Euler(10, 0, 0);
+        (w._projectileTransform, w._aimTransform) = (Turned(6), Turned(3));
+        (w._laserSight, w._useModifiedScreenPostion, w._rangedWeaponController!.IsAiming) = (laserSight, modifiedScreen, weaponAiming);
+        TheGame.Run(1);
+
+        var expected = new Dictionary<string, Transform> { ["ProjectilePose"] = w._projectileTransform, ["AimTransform"] = w._aimTransform,
+            ["GameScreenAim"] = Camera.main!.transform };
+        var landing = w.SimulateTrajectory(w.physicalSpawnPoint.position, expected[start].forward).resultingSurfaceImpactInfo!.rayHit.point;
+        Assert.Contains($"Aim preview opened: CraftedBow, start {start}, landing {landing.magnitude:F0} m away;", Session.Log);
+    }
+
     [Fact]
     public void The_preview_seat_is_pulled_in_front_of_a_wall_between_it_and_the_landing()
     {

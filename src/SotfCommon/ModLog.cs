@@ -5,8 +5,8 @@ using BepInEx.Logging;
 namespace BelneTro.SotfCommon;
 
 /// <summary>
-/// The author's shared log helper: one log source for the whole plugin, detail lines only while
-/// full logging is on, and lines written once or only when a value changes.
+/// One log source for the whole plugin: detail lines only while full logging is on, and lines
+/// written once or only when a value changes.
 /// </summary>
 public static class ModLog
 {

@@ -57,7 +57,7 @@ namespace Sons.Ai.Vail
 namespace Sons.Items.Core
 {
     [Flags]
-    public enum ItemTypes { None = 0, Weapon = 8, Ranged = 512 }
+    public enum ItemTypes { Weapon = 8, Ranged = 512 }
 
     public class ItemData
     {

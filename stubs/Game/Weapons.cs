@@ -42,17 +42,18 @@ namespace Sons.Weapon
         public LineRenderer? _trajectoryPathInstance;
         public ProjectileInfo _simulatedBulletInfo = new();
         // Stand-in fields: what the shot flies with, the loaded ammo (none for thrown items), the
-        // layers a projectile hits.
+        // layers a projectile hits, whether a laser sight is fitted.
         public ProjectileInfo _projectile = new();
         public Ammo? _ammo;
         public int _hitMask = ~0;
+        public bool _laserSight;
 
         public ItemData? ItemData { get; set; }
         public Bullet? LastFiredProjectile { get; private set; }
         public Transform? physicalSpawnPoint => _projectilePhysicalSpawnPoint;
         public bool IsAiming => _rangedWeaponController != null && _rangedWeaponController.IsAiming;
 
-        public bool HasLaserSight() => false;
+        public bool HasLaserSight() => _laserSight;
         public Transform? GetProjectileTransform() => _projectileTransform;
         public LayerMask GetHitMask() => new() { value = _hitMask };
         public Ammo? GetAmmo() => _ammo;

@@ -7,7 +7,7 @@ using Il2CppInterop.Runtime.InteropTypes;
 namespace UnityEngine;
 
 [Flags]
-public enum HideFlags { None = 0, HideAndDontSave = 61 }
+public enum HideFlags { HideAndDontSave = 61 }
 
 public class Object : Il2CppObjectBase
 {

@@ -2,9 +2,9 @@
 // casts really tested against the spheres and axis-aligned boxes of active objects.
 namespace UnityEngine;
 
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
-public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+public enum RigidbodyInterpolation { None }
 
 public class Rigidbody : Component
 {
@@ -21,8 +21,6 @@ public struct RaycastHit
 
 public abstract class Collider : Component
 {
-    public bool enabled { get; set; } = true;
-
     // Where a sphere of the given radius moving from origin along dir (unit) first touches this
     // collider, or null; a start already touching it is not a hit, as in Unity.
     internal abstract float? Enter(Vector3 origin, Vector3 dir, float radius);
@@ -96,7 +94,7 @@ public static class Physics
             return false;
         foreach (var c in Object.FindObjectsOfType<Collider>())
         {
-            if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0 || c.Enter(origin, dir, radius) is not { } t
+            if ((layerMask & (1 << c.gameObject.layer)) == 0 || c.Enter(origin, dir, radius) is not { } t
                 || t > maxDistance || (hit.collider != null && t >= hit.distance))
                 continue;
             var centre = origin + dir * t;

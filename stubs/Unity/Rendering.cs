@@ -35,7 +35,7 @@ namespace UnityEngine
         public void Release() { }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public class Canvas : Behaviour
     {
@@ -72,16 +72,6 @@ namespace UnityEngine
                 sizeDelta = sizeDelta + move;
                 anchoredPosition = anchoredPosition + Vector2.Scale(move, pivot);
             }
-        }
-
-        // Bottom left, top left, top right, bottom right: in screen pixels on an overlay canvas.
-        public void GetWorldCorners(Vector3[] fourCornersArray)
-        {
-            var r = ScreenRect();
-            fourCornersArray[0] = new Vector3(r.x, r.y, 0);
-            fourCornersArray[1] = new Vector3(r.x, r.y + r.height, 0);
-            fourCornersArray[2] = new Vector3(r.x + r.width, r.y + r.height, 0);
-            fourCornersArray[3] = new Vector3(r.x + r.width, r.y, 0);
         }
 
         internal Rect ScreenRect()
@@ -130,7 +120,7 @@ namespace UnityEngine.UI
 {
     public class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new(800, 600);
         public float matchWidthOrHeight { get; set; }
