@@ -66,10 +66,10 @@ public class PreviewTests
     }
 
     [Theory]
-    [InlineData(true, true, true, "ProjectilePose")]
-    [InlineData(false, true, false, "GameScreenAim")]
-    [InlineData(false, true, true, "AimTransform")]
-    public void The_preview_starts_where_the_weapon_launches_from(bool laserSight, bool modifiedScreen, bool weaponAiming, string start)
+    [InlineData(true, true, "ProjectilePose")]
+    [InlineData(false, false, "GameScreenAim")]
+    [InlineData(false, true, "AimTransform")]
+    public void The_preview_starts_where_the_weapon_launches_from(bool laserSight, bool weaponAiming, string start)
     {
         // Each start points another way, so each lands elsewhere: the spawn point 10° down, the
         // projectile's pose 6° down, the aim transform 3° down, the player's eyes straight ahead.
@@ -88,12 +88,11 @@ public class PreviewTests
         }
         w.physicalSpawnPoint!.localRotation = Quaternion.Euler(10, 0, 0);
         (w._projectileTransform, w._aimTransform) = (Turned(6), Turned(3));
-        (w._laserSight, w._useModifiedScreenPostion, w._rangedWeaponController!.IsAiming) = (laserSight, modifiedScreen, weaponAiming);
+        (w._laserSight, w._useModifiedScreenPostion, w._rangedWeaponController!.IsAiming) = (laserSight, true, weaponAiming);
         TheGame.Run(1);
 
-        var expected = new Dictionary<string, Transform> { ["ProjectilePose"] = w._projectileTransform, ["AimTransform"] = w._aimTransform,
-            ["GameScreenAim"] = Camera.main!.transform };
-        var landing = w.SimulateTrajectory(w.physicalSpawnPoint.position, expected[start].forward).resultingSurfaceImpactInfo!.rayHit.point;
+        var from = start switch { "ProjectilePose" => w._projectileTransform, "AimTransform" => w._aimTransform, _ => Camera.main!.transform };
+        var landing = w.SimulateTrajectory(w.physicalSpawnPoint.position, from.forward).resultingSurfaceImpactInfo!.rayHit.point;
         Assert.Contains($"Aim preview opened: CraftedBow, start {start}, landing {landing.magnitude:F0} m away;", Session.Log);
     }
 
