@@ -883,7 +883,7 @@ public partial class CamWatcher : MonoBehaviour
             return;
         }
 
-        bool covered = _covered = PauseMenu.IsActive || !LocalPlayer.IsInWorld;
+        bool covered = _covered = PauseMenu.IsActive || !LocalPlayer.IsInWorld || LocalPlayer.IsInInventory;
         if (covered && _view == View.FullScreen)
         {
             EndView("a menu or the backpack opened");

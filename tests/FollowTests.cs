@@ -188,9 +188,9 @@ public class FollowTests
     }
 
     [Fact]
-    public void A_full_screen_view_ends_at_once_when_hurt_dead_aiming_again_or_in_a_menu_and_a_window_at_death()
+    public void A_full_screen_view_ends_at_once_when_hurt_dead_aiming_again_or_in_a_menu_or_the_backpack_and_a_window_at_death()
     {
-        foreach (var leave in new Action[] { () => TheGame.Hurt(5), TheGame.Aim, TheGame.Menu, () => TheGame.Hurt(100) })
+        foreach (var leave in new Action[] { () => TheGame.Hurt(5), TheGame.Aim, TheGame.Menu, TheGame.Backpack, () => TheGame.Hurt(100) })
         {
             Session.Load("[General]\nFullScreenWhen = AllShots");
             TheGame.Hold("CraftedBow");
@@ -199,10 +199,10 @@ public class FollowTests
             leave();
             TheGame.Run(1);
             Assert.Null(Session.Screen);
-            if (!PauseMenu.IsActive)
+            if (!PauseMenu.IsActive && !LocalPlayer.IsInInventory)
                 continue;
-            // A window comes back when the menu closes; a full-screen view does not.
-            TheGame.Menu();
+            // A window comes back when the menu or the backpack closes; a full-screen view does not.
+            leave();
             TheGame.Run(1);
             Assert.Null(Session.Screen);
         }

@@ -6,10 +6,7 @@ namespace TheForest.Utils
 {
     public static class LocalPlayer
     {
-        private static bool _inWorld;
-
-        // The backpack takes the player out of the world while it is open.
-        public static bool IsInWorld { get => _inWorld && !IsInInventory; set => _inWorld = value; }
+        public static bool IsInWorld { get; set; }
         public static bool IsInInventory { get; set; }
         public static Transform? Transform { get; set; }
         public static PlayerInventory? Inventory { get; set; }
