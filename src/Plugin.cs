@@ -24,7 +24,7 @@ public class Plugin : BasePlugin
     /// Keyed by the BoxKey form of an item name. Each box is bound once and then handed out from
     /// here.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<string, ConfigEntry<bool>> Chosen = new();
+    private static readonly System.Collections.Generic.Dictionary<string, ConfigEntry<bool>> Boxes = new();
     private static ConfigFile _config = null!;
     internal static ConfigEntry<Logic.When> FullScreenWhen = null!;
     internal static ConfigEntry<Logic.When> WindowWhen = null!;
@@ -85,7 +85,7 @@ public class Plugin : BasePlugin
     {
         // A key seen before returns the box already bound. Two item names that BoxKey turns into
         // the same key share one box.
-        if (Chosen.TryGetValue(item, out var hit))
+        if (Boxes.TryGetValue(item, out var hit))
         {
             return hit;
         }
@@ -125,7 +125,7 @@ public class Plugin : BasePlugin
             }
 
             // Cached before the save, so a later call for this key returns this box.
-            Chosen[item] = box;
+            Boxes[item] = box;
             // The one write for all of the steps above, made while auto-saving is still paused.
             _config.Save();
             BelneTro.SotfCommon.ModLog.Trace(

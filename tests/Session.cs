@@ -30,7 +30,7 @@ internal static class Session
         // A new process in the game: no patches, objects or remembered boxes and errors are left.
         new Harmony("tests").UnpatchAll("galteno.sotf.projectilecam");
         Engine.Reset();
-        Static<Plugin>("Chosen").Clear();
+        Static<Plugin>("Boxes").Clear();
         Static<Plugin>("_gunsMigrated", null);
         Static<Plugin>("_oldBoxes", null);
         Static<CamWatcher>("ErrorsLogged").Clear();
