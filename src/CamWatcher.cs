@@ -437,10 +437,10 @@ public partial class CamWatcher : MonoBehaviour
                     return new Prediction(known: true, hitsSomething: false, hitsCreature: false, impactDistance: 0f);
 
                 var pts = res.arcPoints;
-                int last = pts.Count;
+                int count = pts.Count;
                 // The direction of the last arc segment. With fewer than two points, the launch
                 // direction is used.
-                _incoming = last >= 2 ? (pts[last - 1] - pts[last - 2]).normalized : dir;
+                _incoming = count >= 2 ? (pts[count - 1] - pts[count - 2]).normalized : dir;
 
                 var hit = res.resultingSurfaceImpactInfo.rayHit;
                 return Landing(hit.point, hit.collider, from);
@@ -1041,10 +1041,10 @@ public partial class CamWatcher : MonoBehaviour
         if (framing == Framing.Ride)
         {
             // A fixed offset behind the flight, no smoothing.
-            var look2 = Quaternion.LookRotation(_dir, Vector3.up);
+            var alongFlight = Quaternion.LookRotation(_dir, Vector3.up);
             // The offset is in the flight's own frame: Height up, Distance back along the flight
             // direction.
-            _camTransform.SetPositionAndRotation(_lastPos + look2 * new Vector3(0f, Plugin.Height.Value, -Plugin.Distance.Value), look2);
+            _camTransform.SetPositionAndRotation(_lastPos + alongFlight * new Vector3(0f, Plugin.Height.Value, -Plugin.Distance.Value), alongFlight);
             _snap = false;
             return;
         }
@@ -1214,19 +1214,19 @@ public partial class CamWatcher : MonoBehaviour
             int thickness = Plugin.FrameThickness.Value;
             // Horizontal anchor: 0 for the left corners, 1 for the right. The next value is the
             // vertical anchor: 0 for the bottom corners.
-            var pivot = Plugin.WindowCorner.Value == Corner.TopLeft || Plugin.WindowCorner.Value == Corner.BottomLeft
+            var anchorX = Plugin.WindowCorner.Value == Corner.TopLeft || Plugin.WindowCorner.Value == Corner.BottomLeft
                 ? 0f : 1f;
-            var bottom = Plugin.WindowCorner.Value == Corner.BottomLeft || Plugin.WindowCorner.Value == Corner.BottomRight
+            var anchorY = Plugin.WindowCorner.Value == Corner.BottomLeft || Plugin.WindowCorner.Value == Corner.BottomRight
                 ? 0f : 1f;
-            var corner = new Vector2(pivot, bottom);
+            var corner = new Vector2(anchorX, anchorY);
 
             _frameRect.anchorMin = _frameRect.anchorMax = _frameRect.pivot = corner;
             // The frame's size is the window plus one thickness on each side.
             _frameRect.sizeDelta = new Vector2(Plugin.WindowWidth.Value + 2 * thickness, Plugin.WindowHeight.Value + 2 * thickness);
 
             // The frame's outer corner sits one margin in from the screen's edges.
-            _frameRect.anchoredPosition = new Vector2(pivot > 0f ? -Plugin.MarginX.Value : Plugin.MarginX.Value,
-                                                      bottom > 0f ? -Plugin.MarginY.Value : Plugin.MarginY.Value);
+            _frameRect.anchoredPosition = new Vector2(anchorX > 0f ? -Plugin.MarginX.Value : Plugin.MarginX.Value,
+                                                      anchorY > 0f ? -Plugin.MarginY.Value : Plugin.MarginY.Value);
             Stretch(_imageRect, thickness);
             _frame.enabled = thickness > 0;
 
