@@ -168,12 +168,12 @@ public partial class CamWatcher : MonoBehaviour
     // Called from Harmony when a ranged weapon fired, with the shot's direction.
     internal static void Fired(RangedWeapon weapon, Vector3 direction)
     {
-        var a = _instance;
-        if (a == null || a.Resting)
+        var watcher = _instance;
+        if (watcher == null || watcher.Resting)
             return;
 
-        try { a.OnFired(weapon, direction); }
-        catch (Exception e) { a.Fail(e); }
+        try { watcher.OnFired(weapon, direction); }
+        catch (Exception e) { watcher.Fail(e); }
     }
 
     // An impact near the followed projectile freezes the view and lets it linger.
@@ -206,36 +206,36 @@ public partial class CamWatcher : MonoBehaviour
     // comes from the weapon that fired the followed shot.
     internal static void Hit(Vector3 point, RangedWeapon weapon)
     {
-        var a = _instance;
-        if (a == null || a.Resting)
+        var watcher = _instance;
+        if (watcher == null || watcher.Resting)
             return;
 
         try
         {
-            if (a._phase == Phase.Riding && weapon != null && weapon.Pointer == a._shotWeapon)
-                a.OnHit(point);
+            if (watcher._phase == Phase.Riding && weapon != null && weapon.Pointer == watcher._shotWeapon)
+                watcher.OnHit(point);
         }
-        catch (Exception e) { a.Fail(e); }
+        catch (Exception e) { watcher.Fail(e); }
     }
 
     // Called from Harmony after the game moved its bullets: the camera is placed
     // right after the projectile moved this frame.
     internal static void AfterBullets()
     {
-        var a = _instance;
-        if (a == null || a.Resting)
+        var watcher = _instance;
+        if (watcher == null || watcher.Resting)
             return;
 
-        a._bulletsFrame = Time.frameCount;
+        watcher._bulletsFrame = Time.frameCount;
 
         // While covered, Follow stops before doing anything, and the bullet pass does not place
         // the camera either.
-        if (a._phase != Phase.Riding || a._covered)
+        if (watcher._phase != Phase.Riding || watcher._covered)
             return;
 
-        a._gameRides++;
-        try { a.Ride(Time.deltaTime); }
-        catch (Exception e) { a.Fail(e); }
+        watcher._gameRides++;
+        try { watcher.Ride(Time.deltaTime); }
+        catch (Exception e) { watcher.Fail(e); }
     }
 
     // Places the camera after the game placed the bullet this frame.
@@ -266,16 +266,16 @@ public partial class CamWatcher : MonoBehaviour
         {
             if (_pending != null)
             {
-                var w = _pending;
+                var weapon = _pending;
                 // Cleared before the retry, so that a second miss, which sets it again inside
                 // OnFired, can be told apart and dropped: each shot is retried once only.
                 _pending = null;
-                OnFired(w, _pendingDir);
+                OnFired(weapon, _pendingDir);
                 // OnFired set _pending again: the projectile is still missing, so the shot is
                 // dropped.
                 if (_pending != null)
                 {
-                    ModLog.Trace($"Shot by {w.name}: projectile still not recorded a frame later, no view");
+                    ModLog.Trace($"Shot by {weapon.name}: projectile still not recorded a frame later, no view");
                     _pending = null;
                 }
             }
@@ -363,7 +363,7 @@ public partial class CamWatcher : MonoBehaviour
         var p = chosen ? Predict(weapon, false) : default;
         _launchDir = direction.normalized;
         // Skipped when the game shows its own impact target.
-        string cam = chosen && weapon._impactTargetInstance == null ? LaunchCheck(weapon, item, _launchDir) : "";
+        string launchNote = chosen && weapon._impactTargetInstance == null ? LaunchCheck(weapon, item, _launchDir) : "";
 
         var view = Decision.Choose(
             chosen, Plugin.FullScreenWhen.Value, Plugin.WindowWhen.Value, p,
@@ -371,7 +371,7 @@ public partial class CamWatcher : MonoBehaviour
 
         string why = ModLog.Full
             ? $"Shot: {item} ({weapon.name}, {(controller != null ? controller.GetIl2CppType().Name : "no ranged controller")}), followed={chosen}{Plugin.ChosenWhy(item)}, " +
-              $"prediction known={p.Known} hits={p.HitsSomething} creature={p.HitsCreature} distance={p.ImpactDistance:F0} m{cam} -> {view}"
+              $"prediction known={p.Known} hits={p.HitsSomething} creature={p.HitsCreature} distance={p.ImpactDistance:F0} m{launchNote} -> {view}"
             : null;
         // p.HitsSomething keeps a stale _impactKnown from an earlier preview out of this check
         // when Predict did not run for an item that is not chosen. Creature hits get no landing to
@@ -572,7 +572,7 @@ public partial class CamWatcher : MonoBehaviour
         _view = view;
         _item = item;
         _bullet = b;
-        _bulletObject = ((Component)b).gameObject;
+        _bulletObject = b.gameObject;
         _bulletTransform = b.transform;
         _stillFrames = 0;
         _gameRides = 0;
@@ -1276,7 +1276,7 @@ public partial class CamWatcher : MonoBehaviour
         UnityEngine.Object.DontDestroyOnLoad(go);
         _cam = go.AddComponent<Camera>();
         // Kept off until the first view enables it.
-        _cam.enabled = false; // renders nothing until the first view opens it
+        _cam.enabled = false;
         _camTransform = go.transform;
 
         _hd = go.AddComponent<HDAdditionalCameraData>();
